@@ -1,0 +1,10 @@
+using Microsoft.SharePoint;
+namespace DORDAREN.FastSPWeb
+{
+    internal class FastSPWebNoSPContextException : SPException
+    {
+        public FastSPWebNoSPContextException():base("SPContext.current is not initalized")
+        {
+        }
+    }
+}

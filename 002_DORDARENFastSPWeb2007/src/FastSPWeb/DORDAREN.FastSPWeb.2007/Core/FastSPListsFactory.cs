@@ -1,0 +1,35 @@
+using DORDAREN.FastSPWeb.ValueObjects;
+
+using Microsoft.SharePoint;
+
+
+namespace DORDAREN.FastSPWeb.Core
+{
+    internal class FastSPListsFactory
+    {
+        public static void BuildCollection(SPWeb Web, SPUserToken CurrentUserToken, int HashKey, SPListsCacheCollection SPListsCacheCollectionObject)
+        {
+            int GlobalSPListsCacheSize = 1;
+
+            SPListsCacheEntity SPListsCacheCollectionItem;
+            lock (SPListsCacheCollectionObject)
+            {
+                for (int i = 0; i < GlobalSPListsCacheSize; i++)
+                {
+                    SPListsCacheCollectionItem = new SPListsCacheEntity();
+                    SPListsCacheCollectionItem.UserToken = CurrentUserToken;
+                    SPListsCacheCollectionItem.Free = true;
+                    SPListsCacheCollectionItem.Lists = Web.Lists;
+                    SPListsCacheCollectionObject.Add(SPListsCacheCollectionItem);
+                }
+            }
+
+            SPListsCacheCollection ExistingListsCacheCollection = null;
+
+            if (!FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ListsCacheDictionary.TryGetValue(HashKey, out ExistingListsCacheCollection))
+                FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ListsCacheDictionary.Add(HashKey, SPListsCacheCollectionObject);
+
+        }
+
+    }
+}
