@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using DORDAREN.FastSPWeb;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Administration;
 using static DORDAREN.FastSPWeb.FastSPWebCallExtensions;
 
 namespace FastSPWeb.Example
@@ -17,30 +16,8 @@ namespace FastSPWeb.Example
         public void End() { Application_End(this, EventArgs.Empty); }
     }
 
-    /// <summary>A site collection with a root web, a sub web holding a list of three items, a user who is not the owner, and the request's context.</summary>
-    public class Content
+    public static class Program
     {
-        public SPSite Site = new SPWebApplication().Sites.Add("http://localhost/", "CONTOSO\\owner", "owner@contoso.com");
-        public SPWeb Sub;
-        public Guid ListID;
-        public SPUser Other;
-
-        public Content()
-        {
-            Sub = Site.RootWeb.Webs.Add("sub", "Sub", "", 1033, "STS#0", false, false);
-            ListID = Sub.Lists.Add("Tasks", "", SPListTemplateType.GenericList);
-            foreach (string title in new[] { "first", "second", "third" })
-            {
-                SPListItem item = Sub.Lists[ListID].Items.Add();
-                item["Title"] = title;
-                item.Update();
-            }
-            Other = Sub.EnsureUser("CONTOSO\\other");
-            SPContext.Current = new SPContext(new SPSite(Site.ID, Sub.EnsureUser("CONTOSO\\owner").UserToken).RootWeb);
-        }
-
-        public static string Titles(SPListItemCollection items) { return string.Join(", ", items.Select(i => i["Title"])); }
-
         /// <summary>Waits up to ten seconds for a queued action to be done; the exception StatusForAction throws for a failed one.</summary>
         public static SPException Wait(Guid action, Func<bool> done)
         {
@@ -52,10 +29,7 @@ namespace FastSPWeb.Example
             }
             return null;
         }
-    }
 
-    public static class Program
-    {
         public static void Main()
         {
             Content content = new Content();
@@ -92,15 +66,15 @@ namespace FastSPWeb.Example
             SPListItem item = list.Items[1];
             item["Title"] = "first, updated";
             Guid action = item.FastUpdate(list);
-            Content.Wait(action, () => (string)list.Items[1]["Title"] == "first, updated");
+            Wait(action, () => (string)list.Items[1]["Title"] == "first, updated");
             Console.WriteLine("FastUpdate: " + Content.Titles(list.Items) + "; StatusForAction(list): " + FastSPWebCall.StatusForAction(new[] { action }.ToList()));
-            SPException failure = Content.Wait(list.Items.Add().FastUpdate(list), () => false);
+            SPException failure = Wait(list.Items.Add().FastUpdate(list), () => false);
             Console.WriteLine("FastUpdate of an item that is not in the list: " + failure.Message + ": " + failure.InnerException.InnerException.Message);
 
             action = content.Sub.FastCreateSubWeb("news", "News", "", 1033, "STS#0", false, false);
-            Content.Wait(action, () => content.Sub.Webs.Count > 0);
+            Wait(action, () => content.Sub.Webs.Count > 0);
             Console.WriteLine("FastCreateSubWeb: " + string.Join(", ", content.Site.AllWebs.Select(w => w.ServerRelativeUrl)));
-            failure = Content.Wait(content.Sub.FastCreateSubWeb("news", "News", "", 1033, "STS#0", false, false), () => false);
+            failure = Wait(content.Sub.FastCreateSubWeb("news", "News", "", 1033, "STS#0", false, false), () => false);
             Console.WriteLine("FastCreateSubWeb of a taken URL: " + failure.Message + ": " + failure.InnerException.InnerException.Message);
 
             application.End();

@@ -79,10 +79,11 @@ namespace Microsoft.SharePoint.Utilities
 
     public static class SPUtility
     {
-        /// <summary>The setup folder (SharePoint's "12 hive") comes from the setting SHAREPOINT_SETUP_PATH.</summary>
+        /// <summary>The setup folder (SharePoint's "12 hive") comes from the setting SHAREPOINT_SETUP_PATH; its sub folder's name is matched without case, as on Windows.</summary>
         public static string GetGenericSetupPath(string strSubdir)
         {
-            return Path.Combine(Environment.GetEnvironmentVariable("SHAREPOINT_SETUP_PATH") ?? "", strSubdir);
+            string root = Environment.GetEnvironmentVariable("SHAREPOINT_SETUP_PATH");
+            return Directory.GetDirectories(root).FirstOrDefault(d => string.Equals(Path.GetFileName(d), strSubdir, StringComparison.OrdinalIgnoreCase)) ?? Path.Combine(root, strSubdir);
         }
 
         public static bool Redirect(string url, SPRedirectFlags flags, HttpContext context)

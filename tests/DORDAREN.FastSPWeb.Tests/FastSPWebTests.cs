@@ -126,10 +126,10 @@ public class FastSPWebTests : IDisposable
         SPListItem item = list.Items[2];
         item["Title"] = "updated";
         Guid action = item.FastUpdate(list);
-        Assert.Null(Content.Wait(action, () => (string)list.Items[2]["Title"] == "updated"));
+        Assert.Null(Program.Wait(action, () => (string)list.Items[2]["Title"] == "updated"));
         Assert.False(FastSPWebCall.StatusForAction(new[] { action }.ToList()));
 
-        SPException e = Content.Wait(list.Items.Add().FastUpdate(list), () => false);
+        SPException e = Program.Wait(list.Items.Add().FastUpdate(list), () => false);
         Assert.IsType<ArgumentException>(e.InnerException.InnerException);
     }
 
@@ -137,10 +137,10 @@ public class FastSPWebTests : IDisposable
     public void FastCreateSubWebCreatesTheWebAndFailsOnATakenUrl()
     {
         SPWeb web = Open(content.Other);
-        Assert.Null(Content.Wait(web.FastCreateSubWeb("news", "News", "", 1033, "STS#0", false, false), () => content.Sub.Webs.Count == 1));
+        Assert.Null(Program.Wait(web.FastCreateSubWeb("news", "News", "", 1033, "STS#0", false, false), () => content.Sub.Webs.Count == 1));
         Assert.Equal("/sub/news", content.Sub.Webs.First().ServerRelativeUrl);
 
-        SPException e = Content.Wait(web.FastCreateSubWeb("news", "News", "", 1033, "STS#0", false, false), () => false);
+        SPException e = Program.Wait(web.FastCreateSubWeb("news", "News", "", 1033, "STS#0", false, false), () => false);
         Assert.Contains("/sub/news", e.InnerException.InnerException.Message);
     }
 }

@@ -65,7 +65,7 @@ namespace DORDAREN.FastSPWeb.Core
         /// <summary>
         /// Lock object
         /// </summary>
-        private object locker = new object();
+        private object locker { get { return taskQ; } } // the queue itself, which StatusForAction locks too
 
         /// <summary>
         /// The queue waiting for free resources

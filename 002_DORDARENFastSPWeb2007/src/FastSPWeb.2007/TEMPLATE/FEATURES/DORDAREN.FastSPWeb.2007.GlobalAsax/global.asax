@@ -1,0 +1,2 @@
+<%@ Assembly Name="DORDAREN.FastSPWeb.2007" %>
+<%@ Application Language="C#" Inherits="DORDAREN.FastSPWeb.Global" %>
