@@ -66,8 +66,6 @@ namespace Microsoft.SharePoint
         private readonly uint rowLimit;
         internal SPListItemCollection(ListContent list, uint rowLimit) { this.list = list; this.rowLimit = rowLimit; }
 
-        public int Count { get { return this.Count<SPListItem>(); } }
-
         /// <summary>The item with this ID.</summary>
         public SPListItem this[int id]
         {

@@ -9,7 +9,7 @@ using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint.Administration
 {
-    public enum SPUrlZone { Default, Intranet, Internet, Custom, Extranet }
+    public enum SPUrlZone { Default }
 
     public class SPIisSettings
     {
@@ -75,7 +75,7 @@ namespace Microsoft.SharePoint
 namespace Microsoft.SharePoint.Utilities
 {
     [Flags]
-    public enum SPRedirectFlags { Default = 0, CheckUrl = 1, RelativeToLayoutsPage = 4 }
+    public enum SPRedirectFlags { CheckUrl = 1, RelativeToLayoutsPage = 4 }
 
     public static class SPUtility
     {
