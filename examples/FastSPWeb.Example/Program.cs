@@ -1,5 +1,5 @@
 // Example host for part 001: does SharePoint's and ASP.NET's part (content on the stand-in, SPContext,
-// Application_Start and Application_End) and uses each job through the public calls.
+// Application_Start, Application_End and unloading its domain) and uses each job through the public calls.
 using System;
 using System.Linq;
 using System.Threading;
@@ -30,7 +30,15 @@ namespace FastSPWeb.Example
             return null;
         }
 
+        /// <summary>Runs the web application in a domain of its own and unloads it, as ASP.NET does; that ends the workers.</summary>
         public static void Main()
+        {
+            AppDomain domain = AppDomain.CreateDomain("FastSPWeb.Example");
+            domain.DoCallBack(Run);
+            AppDomain.Unload(domain);
+        }
+
+        static void Run()
         {
             Content content = new Content();
             HostApplication application = new HostApplication();
@@ -79,7 +87,6 @@ namespace FastSPWeb.Example
 
             application.End();
             Console.WriteLine("Application_End: done");
-            Environment.Exit(0);
         }
     }
 }
