@@ -95,7 +95,23 @@ namespace Microsoft.SharePoint
     public abstract class SPItem
     {
         public abstract int ID { get; }
+        public abstract SPFieldCollection Fields { get; }
+        public abstract object this[string fieldName] { get; set; }
         public abstract void Update();
+    }
+
+    /// <summary>A field of an item; the stand-in's fields are plain values, none read-only.</summary>
+    public class SPField
+    {
+        public string InternalName { get; internal set; }
+        public bool ReadOnlyField { get; internal set; }
+    }
+
+    public class SPFieldCollection : System.Collections.IEnumerable
+    {
+        private readonly List<SPField> fields;
+        internal SPFieldCollection(List<SPField> fields) { this.fields = fields; }
+        public System.Collections.IEnumerator GetEnumerator() { return fields.GetEnumerator(); }
     }
 
     public class SPListItem : SPItem
@@ -111,7 +127,10 @@ namespace Microsoft.SharePoint
 
         public override int ID { get { return id; } }
 
-        public object this[string fieldName]
+        /// <summary>The fields that the item holds a value for.</summary>
+        public override SPFieldCollection Fields { get { return new SPFieldCollection(fields.Keys.Select(k => new SPField { InternalName = k }).ToList()); } }
+
+        public override object this[string fieldName]
         {
             get { object value; return fields.TryGetValue(fieldName, out value) ? value : null; }
             set { fields[fieldName] = value; }

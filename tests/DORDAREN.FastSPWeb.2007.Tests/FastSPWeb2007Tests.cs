@@ -78,6 +78,14 @@ public class FastSPWeb2007Tests : Global, IDisposable
 
     public new void Dispose() { Application_End(this, EventArgs.Empty); }
 
+    /// <summary>Whether the call comes back within five seconds.</summary>
+    static bool Returns(Action call)
+    {
+        Thread thread = new Thread(() => call()) { IsBackground = true };
+        thread.Start();
+        return thread.Join(5000);
+    }
+
     [Fact]
     public void OpenWebByIdsRunsElevatedAndHandsBackTheProcsException()
     {
@@ -87,6 +95,8 @@ public class FastSPWeb2007Tests : Global, IDisposable
         Assert.Equal(content.Sub.ID, first.ID);
         Assert.Equal(content.Site.SystemAccount.LoginName, first.CurrentUser.LoginName);
         Assert.Same(first, next);
+        SPException missing = Assert.Throws<SPException>(() => FastSPWebCall.OpenWeb(Guid.NewGuid(), content.Sub.ID, (site, web, key) => { }));
+        Assert.IsType<FileNotFoundException>(missing.InnerException);
 
         Exception thrown = new InvalidOperationException();
         SPException e = Assert.Throws<SPException>(() => FastSPWebCall.OpenWeb(content.Site.ID, content.Sub.ID, (site, web, key) => { throw thrown; }));
@@ -131,6 +141,8 @@ public class FastSPWeb2007Tests : Global, IDisposable
         content.Sub.FastLists(CachePolicy.FastSPDefault, lists => next = lists);
         Assert.Equal("Tasks", first[content.ListID].Title);
         Assert.Same(first, next);
+        Assert.Throws<InvalidOperationException>(() => content.Sub.FastLists(CachePolicy.FastSPDefault, lists => { throw new InvalidOperationException(); }));
+        Assert.True(Returns(() => content.Sub.FastLists(CachePolicy.FastSPDefault, lists => { })));
     }
 
     [Fact]
@@ -144,5 +156,7 @@ public class FastSPWeb2007Tests : Global, IDisposable
         Assert.Equal("first, second, third", Content.Titles(first));
         Assert.Same(first, next);
         Assert.NotSame(first, others);
+        Assert.Throws<InvalidOperationException>(() => list.FastItems(CachePolicy.FastSPDefault, items => { throw new InvalidOperationException(); }));
+        Assert.True(Returns(() => list.FastItems(CachePolicy.FastSPDefault, items => { })));
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using DORDAREN.FastSPWeb;
 using FastSPWeb.Example;
@@ -25,8 +26,10 @@ public class FastSPWebTests : IDisposable
     [Fact]
     public void ApplicationEndStopsTheWorkers()
     {
+        Thread refill = (Thread)typeof(Global).Assembly.GetType("DORDAREN.FastSPWeb.Core.FastSPWebFactoryThread").GetField("FastSPWebFactoryThreadObject", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         Assert.NotNull(Open(content.Other));
         application.End();
+        Assert.True(refill.Join(5000));
         Thread call = new Thread(() => Open(content.Other)) { IsBackground = true };
         call.Start();
         Assert.False(call.Join(1000));
@@ -41,6 +44,8 @@ public class FastSPWebTests : IDisposable
         Assert.Equal(content.Sub.ID, first.ID);
         Assert.Equal(content.Site.SystemAccount.LoginName, first.CurrentUser.LoginName);
         Assert.Same(first, next);
+        SPException missing = Assert.Throws<SPException>(() => FastSPWebCall.OpenElevatedWeb(Guid.NewGuid(), content.Sub.ID, (site, web, key) => { }));
+        Assert.IsType<System.IO.FileNotFoundException>(missing.InnerException);
 
         Exception thrown = new InvalidOperationException();
         SPException e = Assert.Throws<SPException>(() => FastSPWebCall.OpenElevatedWeb(content.Site.ID, content.Sub.ID, (site, web, key) => { throw thrown; }));

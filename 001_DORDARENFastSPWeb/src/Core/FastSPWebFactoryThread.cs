@@ -25,14 +25,23 @@ namespace DORDAREN.FastSPWeb.Core
             FastSPWebFactoryThreadTaskParameterObject.FastSPWebFactoryThreadWaitHandle = new ManualResetEvent(false);
             FastSPWebFactoryThreadTaskParameterObject.Task = task;
             FastSPWebFactoryThreadTaskParameterObject.HashKey = hashKey;
+            Exception FastSPWebFactoryThreadException = null;
             try
             {
                 //start new thread with defined parameters to refill dictionary
-                FastSPWebFactoryThreadObject = new Thread(FastSPWebFactoryThreadTask);
+                //(its own variable: FastSPWebFactoryThreadObject stays the refill thread, which Stop ends)
+                Thread FastSPWebFactoryThreadImmediate = new Thread(delegate (Object parameter)
+                    {
+                        try { FastSPWebFactoryThreadTask(parameter); }
+                        //site or web could not be opened: hand the exception to the waiting worker
+                        catch (Exception ex) { FastSPWebFactoryThreadException = ex; FastSPWebFactoryThreadTaskParameterObject.FastSPWebFactoryThreadWaitHandle.Set(); }
+                    });
 
-                FastSPWebFactoryThreadObject.Start(FastSPWebFactoryThreadTaskParameterObject);
+                FastSPWebFactoryThreadImmediate.Start(FastSPWebFactoryThreadTaskParameterObject);
                 //wait for thread to finish
                 FastSPWebFactoryThreadTaskParameterObject.FastSPWebFactoryThreadWaitHandle.WaitOne();
+                if (FastSPWebFactoryThreadException != null)
+                    throw FastSPWebFactoryThreadException;
             }
             finally
             {
@@ -74,6 +83,7 @@ namespace DORDAREN.FastSPWeb.Core
                             //if object count lower than max copies of web -> ineffectiv usage -> refill collection
                             if (_SPCacheCollection.Count() < _SPCacheCollection.MaxCopiesOfWeb)
                                 lock (_SPCacheCollection)
+                                try
                                 {
                                     Int32 diff = _SPCacheCollection.MaxCopiesOfWeb - _SPCacheCollection.Count();
                                     for (Int32 i = 0; i < diff; i++)
@@ -107,6 +117,9 @@ namespace DORDAREN.FastSPWeb.Core
                                         _SPCacheCollection.Add(Entity);
                                     }
                                 }
+                                //site or web is gone or closed to the user: skip it this round,
+                                //a request for it hands the exception to its caller
+                                catch (Exception) { }
                         }
             }
         }
@@ -176,8 +189,8 @@ namespace DORDAREN.FastSPWeb.Core
 
                 //check is already created in the meantime
                 SPWebCacheCollection o;
-                if (!FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.WebsCacheDictionary.TryGetValue(p.HashKey, out o))
-                    lock (FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.WebsCacheDictionary)
+                lock (FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.WebsCacheDictionary)
+                    if (!FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.WebsCacheDictionary.TryGetValue(p.HashKey, out o))
                         FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.WebsCacheDictionary.Add(p.HashKey, _SPCacheCollection);
 
             }

@@ -20,6 +20,12 @@ namespace DORDAREN.FastSPWeb.Core
 
         internal static FastSPItemUpdateThreadWorkerQueue GlobalSPItemUpdateThreadWorkerQueue;
 
+        /// <summary>
+        /// exception of the web that this worker could not open, while it hands the task's proc null site and web
+        /// </summary>
+        [ThreadStatic]
+        internal static Exception OpenWebException;
+
         internal static void Create(Int32 threadCount)
         {
             GlobalSPWebThreadWorkerQueue = new FastSPWebThreadWorkerQueue(threadCount);
@@ -173,30 +179,46 @@ namespace DORDAREN.FastSPWeb.Core
                 Int32 HashKey = task.UserToken == null ? (task.SiteGuid.ToString() + task.WebGuid.ToString() + true.ToString() + "elevated".GetHashCode().ToString()).GetHashCode() : (task.SiteGuid.ToString() + task.WebGuid.ToString() + true.ToString() + task.UserUniqueID.GetHashCode().ToString()).GetHashCode();
 
                 SPWebCacheCollection SPCacheCollection = null;
-                while (Entity == null)
+                try
                 {
+                    while (Entity == null)
+                    {
 
-                    //create collection for hashkey and web
-                    while (!WebsCacheDictionary.TryGetValue(HashKey, out SPCacheCollection))
-                        FastSPWebFactoryThread.StartImmediate(HashKey, task);
+                        //create collection for hashkey and web
+                        while (true)
+                        {
+                            lock (WebsCacheDictionary)
+                                if (WebsCacheDictionary.TryGetValue(HashKey, out SPCacheCollection))
+                                    break;
+                            FastSPWebFactoryThread.StartImmediate(HashKey, task);
+                        }
 
-                    if (SPCacheCollection.Count == 0)
-                        //may be running in startup state, which starts
-                        //FastSPWebFactoryThread. so while-loop waits for first object
-                        FastSPWebFactoryThread.StartImmediate(HashKey, task);
+                        if (SPCacheCollection.Count == 0)
+                            //may be running in startup state, which starts
+                            //FastSPWebFactoryThread. so while-loop waits for first object
+                            FastSPWebFactoryThread.StartImmediate(HashKey, task);
 
-                    //get first free SPWeb object
-                    Entity = SPCacheCollection.FirstOrDefault(a => a.Free == true);
+                        //get first free SPWeb object
+                        lock (SPCacheCollection)
+                            Entity = SPCacheCollection.FirstOrDefault(a => a.Free == true);
 
 
-                    if (Entity != null)
-                        break;
-                    //wait for better days
-                    System.Threading.Monitor.Enter(SPCacheCollection);
-                    try { SPCacheCollection.WaitingForFreeWeb++; }
-                    finally { System.Threading.Monitor.Exit(SPCacheCollection); }
-                    ++this.WaitingForThread;
+                        if (Entity != null)
+                            break;
+                        //wait for better days
+                        System.Threading.Monitor.Enter(SPCacheCollection);
+                        try { SPCacheCollection.WaitingForFreeWeb++; }
+                        finally { System.Threading.Monitor.Exit(SPCacheCollection); }
+                        ++this.WaitingForThread;
 
+                    }
+                }
+                catch (Exception ex)
+                {
+                    //site or web could not be opened: the proc (FastSPWebCall) hands the exception to its caller
+                    OpenWebException = ex;
+                    task.Proc.Invoke(null, null, null);
+                    continue;
                 }
 
                 System.Threading.Monitor.Enter(Entity);
@@ -211,7 +233,8 @@ namespace DORDAREN.FastSPWeb.Core
                     //set last used date
                     Entity.LastUsed = DateTime.Now;
                 }
-                catch { throw; }
+                //the proc (FastSPWebCall) hands its exceptions to its caller: the worker goes on
+                catch { }
                 finally
                 {   //release this object
                     Entity.Free = true;

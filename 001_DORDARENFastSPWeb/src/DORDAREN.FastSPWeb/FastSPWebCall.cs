@@ -16,6 +16,7 @@ namespace DORDAREN.FastSPWeb {
                 (EventWaitHandle eventWaitHandle,FastSPWebGeneralException SPWebException) => {
                     FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.QueueOpenElevatedWeb(inSiteID, inWebID, (FastWebSite, FastWebweb, FastWebhashCode) => {
                         try {
+                            if (FastWebSite == null) throw FastSPWebThreadWorkerQueue.OpenWebException; // the web could not be opened
                             openProc(FastWebSite, FastWebweb, FastWebhashCode);
                         } catch (Exception ex) {
                             SPWebException.Set(ex);
@@ -31,6 +32,7 @@ namespace DORDAREN.FastSPWeb {
                 (EventWaitHandle eventWaitHandle, FastSPWebGeneralException SPWebException) => {
                     FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.QueueOpenWeb(UserUniqueID, UserToken, inSiteID, inWebID, (FastWebSite, FastWebweb, FastWebhashCode) => {
                         try {
+                            if (FastWebSite == null) throw FastSPWebThreadWorkerQueue.OpenWebException; // the web could not be opened
                             openProc(FastWebSite, FastWebweb, FastWebhashCode);
                         } catch (Exception ex) {
                             SPWebException.Set(ex);
@@ -46,6 +48,7 @@ namespace DORDAREN.FastSPWeb {
                 (EventWaitHandle eventWaitHandle, FastSPWebGeneralException SPWebException) => {
                     FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.QueueOpenWeb(user, inSiteID, inWebID, (FastWebSite, FastWebweb, FastWebhashCode) => {
                         try {
+                            if (FastWebSite == null) throw FastSPWebThreadWorkerQueue.OpenWebException; // the web could not be opened
                             openProc(FastWebSite, FastWebweb, FastWebhashCode);
                         } catch (Exception ex) {
                             SPWebException.Set(ex);
@@ -60,6 +63,7 @@ namespace DORDAREN.FastSPWeb {
             internalOpenWeb((EventWaitHandle eventWaitHandle, FastSPWebGeneralException SPWebException) => {
                 FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.QueueOpenElevatedWeb(inSiteUrl, inWebUrl, (FastWebSite, FastWebweb, FastWebhashCode) => {
                     try {
+                        if (FastWebSite == null) throw FastSPWebThreadWorkerQueue.OpenWebException; // the web could not be opened
                         openProc(FastWebSite, FastWebweb, FastWebhashCode);
                     } catch (Exception ex) {
                         SPWebException.Set(ex);
@@ -75,6 +79,7 @@ namespace DORDAREN.FastSPWeb {
                 (EventWaitHandle eventWaitHandle, FastSPWebGeneralException SPWebException) => {
                     FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.QueueOpenWeb(user, inSiteUrl, inWebUrl, (FastWebSite, FastWebweb, FastWebhashCode) => {
                         try {
+                            if (FastWebSite == null) throw FastSPWebThreadWorkerQueue.OpenWebException; // the web could not be opened
                             openProc(FastWebSite, FastWebweb, FastWebhashCode);
                         } catch (Exception ex) {
                             SPWebException.Set(ex);

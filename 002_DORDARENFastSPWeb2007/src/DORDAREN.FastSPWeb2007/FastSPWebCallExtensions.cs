@@ -77,9 +77,15 @@ namespace DORDAREN.FastSPWeb
             lock (CacheEntity)
             {
                 CacheEntity.Free = false;
-                outProc(CacheEntity.Lists);
-                CacheEntity.LastUsed = DateTime.Now;
-                CacheEntity.Free = true;
+                try
+                {
+                    outProc(CacheEntity.Lists);
+                    CacheEntity.LastUsed = DateTime.Now;
+                }
+                finally
+                {
+                    CacheEntity.Free = true;
+                }
             }
         }
         #endregion
@@ -144,9 +150,15 @@ namespace DORDAREN.FastSPWeb
             lock (CacheEntity)
             {
                 CacheEntity.Free = false;
-                outProc(CacheEntity.Items);
-                CacheEntity.LastUsed = DateTime.Now;
-                CacheEntity.Free = true;
+                try
+                {
+                    outProc(CacheEntity.Items);
+                    CacheEntity.LastUsed = DateTime.Now;
+                }
+                finally
+                {
+                    CacheEntity.Free = true;
+                }
             }
         }
 

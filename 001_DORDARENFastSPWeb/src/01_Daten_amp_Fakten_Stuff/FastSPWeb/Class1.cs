@@ -56,16 +56,19 @@ namespace DORDAREN.FastSPWeb.Core
                                 where (n.LastUsed <= invalidateTime)
                                 select n;
 
-                            if (q.Any())
-                            { 
-                                List<SPQueryCacheEntity> dispose = new List<SPQueryCacheEntity>();
-                                foreach (SPQueryCacheEntity Entity in q)
-                                {
-                                    dispose.Add(Entity);
-                                }
+                            lock (QueryCacheCollection)
+                            {
+                                if (q.Any())
+                                { 
+                                    List<SPQueryCacheEntity> dispose = new List<SPQueryCacheEntity>();
+                                    foreach (SPQueryCacheEntity Entity in q)
+                                    {
+                                        dispose.Add(Entity);
+                                    }
                     
-                                foreach (SPQueryCacheEntity Item in dispose)
-                                    QueryCacheCollection.Remove(Item);
+                                    foreach (SPQueryCacheEntity Item in dispose)
+                                        QueryCacheCollection.Remove(Item);
+                                }
                             }
                         }
                 }

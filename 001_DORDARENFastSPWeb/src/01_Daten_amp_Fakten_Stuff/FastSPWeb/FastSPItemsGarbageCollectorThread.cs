@@ -57,16 +57,19 @@ namespace DORDAREN.FastSPWeb.Core
                               select n;
                      
 
-                        if (q.Any())
+                        lock (ItemsCacheCollection)
                         {
-                            List<SPItemsCacheEntity> dispose = new List<SPItemsCacheEntity>();
-                            foreach (SPItemsCacheEntity Entity in q)
+                            if (q.Any())
                             {
-                                dispose.Add(Entity);
-                            }
+                                List<SPItemsCacheEntity> dispose = new List<SPItemsCacheEntity>();
+                                foreach (SPItemsCacheEntity Entity in q)
+                                {
+                                    dispose.Add(Entity);
+                                }
 
-                            foreach (SPItemsCacheEntity Item in dispose)
-                                ItemsCacheCollection.Remove(Item);
+                                foreach (SPItemsCacheEntity Item in dispose)
+                                    ItemsCacheCollection.Remove(Item);
+                            }
                         }
                     }
                }

@@ -56,24 +56,27 @@ namespace DORDAREN.FastSPWeb.Core
 
                               select n;
 
-                        if (q.Any())
+                        lock (WebCacheCollection)
                         {
-                            List<SPWebCacheEntity> dispose = new List<SPWebCacheEntity>();
-                            foreach (SPWebCacheEntity Entity in q)
+                            if (q.Any())
                             {
-                                try
+                                List<SPWebCacheEntity> dispose = new List<SPWebCacheEntity>();
+                                foreach (SPWebCacheEntity Entity in q)
                                 {
-                                    Entity.Web.Dispose();
-                                    Entity.Site.Dispose();
-                                    Entity.Web = null;
-                                    Entity.Site = null;
+                                    try
+                                    {
+                                        Entity.Web.Dispose();
+                                        Entity.Site.Dispose();
+                                        Entity.Web = null;
+                                        Entity.Site = null;
+                                    }
+                                    catch (Exception excSPWebDonotDispose) { }
+                                    finally { dispose.Add(Entity); }
                                 }
-                                catch (Exception excSPWebDonotDispose) { }
-                                finally { dispose.Add(Entity); }
-                            }
 
-                            foreach (SPWebCacheEntity Item in dispose)
-                                WebCacheCollection.Remove(Item);
+                                foreach (SPWebCacheEntity Item in dispose)
+                                    WebCacheCollection.Remove(Item);
+                            }
                         }
                     }
                 }

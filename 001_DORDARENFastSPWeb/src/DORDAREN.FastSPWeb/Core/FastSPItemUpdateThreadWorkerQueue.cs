@@ -134,7 +134,9 @@ namespace DORDAREN.FastSPWeb.Core
                                 List.FastItems(FastSPWebCallExtensions.CachePolicy.FastSPDefault, Items =>
                                 {
                                     _item = Items[updateItem.Item.ID];
-                                    _item = updateItem.Item;
+                                    // the caller's values on the item of this web
+                                    foreach (SPField Field in updateItem.Item.Fields)
+                                        if (!Field.ReadOnlyField) _item[Field.InternalName] = updateItem.Item[Field.InternalName];
                                     _item.Update();
                                 });
                             });
@@ -153,7 +155,9 @@ namespace DORDAREN.FastSPWeb.Core
                                 List.FastItems(FastSPWebCallExtensions.CachePolicy.FastSPDefault, Items =>
                                 {
                                     _item = Items[updateItem.Item.ID];
-                                    _item = updateItem.Item;
+                                    // the caller's values on the item of this web
+                                    foreach (SPField Field in updateItem.Item.Fields)
+                                        if (!Field.ReadOnlyField) _item[Field.InternalName] = updateItem.Item[Field.InternalName];
                                     _item.Update();
                                 });
                             });

@@ -65,8 +65,8 @@ namespace DORDAREN.FastSPWeb.Core
                                     _SPCacheCollection.MaxCopiesOfElevatedItems += 1;
 
                                 // Dont allow negative numbers, thats some weird stuff....
-                                if (_SPCacheCollection.WaitingForFreeItems < 0)
-                                    _SPCacheCollection.WaitingForFreeItems = 0;
+                                if (_SPCacheCollection.MaxCopiesOfElevatedItems < 0)
+                                    _SPCacheCollection.MaxCopiesOfElevatedItems = 0;
 
                                 // Reset waiting Counter
                                 _SPCacheCollection.WaitingForFreeItems = 0;
@@ -75,6 +75,7 @@ namespace DORDAREN.FastSPWeb.Core
                                 if (_SPCacheCollection.Count() < _SPCacheCollection.MaxCopiesOfElevatedItems)
                                 {
                                     lock (_SPCacheCollection)
+                                    try
                                     {
                                         var callsToMake = _SPCacheCollection.MaxCopiesOfElevatedItems - _SPCacheCollection.Count();
                                         for (var ii = 0; ii < callsToMake; ii++)
@@ -101,6 +102,8 @@ namespace DORDAREN.FastSPWeb.Core
 
                                         }
                                     }
+                                    // Site, web or list is gone: skip it this round, a request for it hands the exception to its caller
+                                    catch (Exception) { }
 
 
                                 }
@@ -143,9 +146,9 @@ namespace DORDAREN.FastSPWeb.Core
 
             SPItemsCacheCollection _SPCacheCollection = null;
 
-            if (!FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ItemsCacheDictionary.TryGetValue(HashKey, out _SPCacheCollection))
+            lock (FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ItemsCacheDictionary)
             {
-                lock (FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ItemsCacheDictionary)
+                if (!FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ItemsCacheDictionary.TryGetValue(HashKey, out _SPCacheCollection))
                 {
                     // Only for speed up consecutive calls
                     FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ItemsCacheDictionary.Add(HashKey,

@@ -59,6 +59,9 @@ namespace DORDAREN.FastSPWeb.Core
                                 else if (_SPCacheCollection.WaitingForFreeItems > 1)
                                     _SPCacheCollection.MaxCopiesOfElevatedItems += 1;
 
+                                if (_SPCacheCollection.MaxCopiesOfElevatedItems < 0)
+                                    _SPCacheCollection.MaxCopiesOfElevatedItems = 0;
+
                                 // Reset waiting Counter
                                 _SPCacheCollection.WaitingForFreeItems = 0;
 
@@ -66,6 +69,7 @@ namespace DORDAREN.FastSPWeb.Core
                                 if (_SPCacheCollection.Count() < _SPCacheCollection.MaxCopiesOfElevatedItems)
                                 {
                                     lock (_SPCacheCollection)
+                                    try
                                     {
                                         var callsToMake = _SPCacheCollection.MaxCopiesOfElevatedItems - _SPCacheCollection.Count();
                                         for (var ii = 0; ii < callsToMake; ii++)
@@ -87,6 +91,8 @@ namespace DORDAREN.FastSPWeb.Core
                                             });
                                         }
                                     }
+                                    // Site, web or list is gone: skip it this round, a request for it hands the exception to its caller
+                                    catch (Exception) { }
                                 }
                             }
                         }
@@ -112,9 +118,9 @@ namespace DORDAREN.FastSPWeb.Core
             }
 
             SPQueryCacheCollection _SPCacheCollection = null;
-            if (!FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.QueryCacheDictionary.TryGetValue(HashKey, out _SPCacheCollection))
+            lock (FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.QueryCacheDictionary)
             {
-                lock (FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.QueryCacheDictionary)
+                if (!FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.QueryCacheDictionary.TryGetValue(HashKey, out _SPCacheCollection))
                 {
                     FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.QueryCacheDictionary.Add(HashKey, collection);
                 }

@@ -29,11 +29,20 @@ namespace DORDAREN.FastSPWeb.Core
                                parameter.FastSPWebFactoryThreadWaitHandle = new ManualResetEvent(false);
                                parameter.Task = task;
                                parameter.HashKey = hashKey;
+                               Exception exception = null;
                                try
                                {
-                                   FastSPWebFactoryThreadObject = new Thread(FastSPWebFactoryThreadTask);
-                                   FastSPWebFactoryThreadObject.Start(parameter);
+                                   // own variable: FastSPWebFactoryThreadObject stays the refill thread, which Stop ends
+                                   var immediateThread = new Thread(delegate(object threadParameter)
+                                                                        {
+                                                                            try { FastSPWebFactoryThreadTask(threadParameter); }
+                                                                            // site or web could not be opened: hand the exception to the waiting worker
+                                                                            catch (Exception ex) { exception = ex; parameter.FastSPWebFactoryThreadWaitHandle.Set(); }
+                                                                        });
+                                   immediateThread.Start(parameter);
                                    parameter.FastSPWebFactoryThreadWaitHandle.WaitOne();
+                                   if (exception != null)
+                                       throw exception;
                                }
                                finally
                                {
@@ -86,6 +95,7 @@ namespace DORDAREN.FastSPWeb.Core
                             if (_SPCacheCollection.Count() < _SPCacheCollection.MaxCopiesOfWeb)
                             {
                                 lock(_SPCacheCollection)
+                                try
                                 {
                                     int missingCopies = _SPCacheCollection.MaxCopiesOfWeb - _SPCacheCollection.Count();
                                     for (int i = 0; i < missingCopies;i++ )
@@ -123,6 +133,8 @@ namespace DORDAREN.FastSPWeb.Core
                                     }
                                     
                                 }
+                                // The site or web is gone or closed to the user: skip it this round, a request for it hands the exception to its caller
+                                catch (Exception) { }
                             }
                         }
                     }
@@ -189,6 +201,7 @@ namespace DORDAREN.FastSPWeb.Core
                 if (NewEntry)
                 {
                     SPWebCacheCollection _SPWebCacheCollection = null;
+                    lock (FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.WebsCacheDictionary)
                     if (!FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.WebsCacheDictionary.TryGetValue(FastSPWebFactoryThreadTaskParameter.HashKey, out _SPWebCacheCollection))
                         FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.WebsCacheDictionary.Add(FastSPWebFactoryThreadTaskParameter.HashKey, _SPCacheCollection);
                 }

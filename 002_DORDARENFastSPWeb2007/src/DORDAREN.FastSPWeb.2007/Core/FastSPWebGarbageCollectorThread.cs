@@ -38,33 +38,36 @@ namespace DORDAREN.FastSPWeb.Core
                         oldobjects =
                             cacheCollection.Where(a => ((a.LastUsed < invalidateTime) && (a.Free))).Select(n => n);
 
-                        if (oldobjects.Any())
+                        lock (cacheCollection)
                         {
-                            // Temporary list to store items for removal
-                            var templist = new List<ValueObjects.SPWebCacheEntity>();
-                            
-                            // Iterate through objects.
-                            foreach (ValueObjects.SPWebCacheEntity SPWebCacheEntity in oldobjects)
+                            if (oldobjects.Any())
                             {
-                                try
+                                // Temporary list to store items for removal
+                                var templist = new List<ValueObjects.SPWebCacheEntity>();
+                            
+                                // Iterate through objects.
+                                foreach (ValueObjects.SPWebCacheEntity SPWebCacheEntity in oldobjects)
                                 {
-                                    // Dispose of them
-                                    SPWebCacheEntity.Web.Dispose();
-                                    SPWebCacheEntity.Site.Dispose();
-                                    SPWebCacheEntity.Web = null;
-                                    SPWebCacheEntity.Site = null;
+                                    try
+                                    {
+                                        // Dispose of them
+                                        SPWebCacheEntity.Web.Dispose();
+                                        SPWebCacheEntity.Site.Dispose();
+                                        SPWebCacheEntity.Web = null;
+                                        SPWebCacheEntity.Site = null;
+                                    }
+                                    catch (Exception)
+                                    {
+                                    }
+                                    finally
+                                    {
+                                        templist.Add(SPWebCacheEntity);
+                                    }
                                 }
-                                catch (Exception)
-                                {
-                                }
-                                finally
-                                {
-                                    templist.Add(SPWebCacheEntity);
-                                }
+                                // Remove them once disposed
+                                foreach (var webCacheEntity in templist)
+                                    cacheCollection.Remove(webCacheEntity);
                             }
-                            // Remove them once disposed
-                            foreach (var webCacheEntity in templist)
-                                cacheCollection.Remove(webCacheEntity);
                         }
                     }
                 }

@@ -53,14 +53,15 @@ namespace DORDAREN.FastSPWeb.Core
                                     _SPCacheCollection.MaxCopiesOfElevatedItems = _SPCacheCollection.MaxCopiesOfElevatedItems + 5;//Increase by 5
                                 else if (_SPCacheCollection.WaitingForFreeItems > 1)
                                     _SPCacheCollection.MaxCopiesOfElevatedItems = _SPCacheCollection.MaxCopiesOfElevatedItems + 1;//Increase
-                                if (_SPCacheCollection.WaitingForFreeItems < 0)
-                                    _SPCacheCollection.WaitingForFreeItems = 0;
+                                if (_SPCacheCollection.MaxCopiesOfElevatedItems < 0)
+                                    _SPCacheCollection.MaxCopiesOfElevatedItems = 0;
                                 _SPCacheCollection.WaitingForFreeItems = 0;
 
                                 //New copies to required ?
                                 if (_SPCacheCollection.Count() < _SPCacheCollection.MaxCopiesOfElevatedItems)
                                 {
                                     lock (_SPCacheCollection)
+                                    try
                                     {
                                         RequiredCopies = (_SPCacheCollection.MaxCopiesOfElevatedItems - _SPCacheCollection.Count());
                                         for (CountCopies = 0; CountCopies < RequiredCopies; CountCopies++)
@@ -82,6 +83,8 @@ namespace DORDAREN.FastSPWeb.Core
                                             _SPCacheCollection.Add(Entity);
                                         }
                                     }
+                                    //Site, web or list is gone: skip it this round, a request for it hands the exception to its caller
+                                    catch (Exception) { }
                                 }
                             }
 
@@ -112,6 +115,7 @@ namespace DORDAREN.FastSPWeb.Core
             }
 
             CacheCollection = null;
+            lock (FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ItemsCacheDictionary)
             if (!FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ItemsCacheDictionary.TryGetValue(HashKey, out CacheCollection))
                 FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ItemsCacheDictionary.Add(HashKey, SPItemsCacheCollectionObject);
         }

@@ -26,6 +26,9 @@ namespace DORDAREN.FastSPWeb.Core
         internal Int32 MaxNumberOfThreads = 255;
         internal Int32 StartedThreads = 0;
         internal TimeSpan DefaultItemsCachedTimeSpan = new TimeSpan(0, 20, 0);
+        // exception of the web that this worker could not open, while it hands the task's proc null site and web
+        [ThreadStatic]
+        internal static Exception OpenWebException;
 
         #endregion
         #region ctors
@@ -106,27 +109,51 @@ namespace DORDAREN.FastSPWeb.Core
                     (CacheQueueEntity.SiteGuid.ToString() + CacheQueueEntity.WebGuid.ToString() + true.ToString() + CacheQueueEntity.UserUniqueID.GetHashCode().ToString())).GetHashCode();
 
                 SPWebCacheCollection CacheCollection = null;
-                while (CacheEntity == null)
+                try
                 {
-                    while (!WebsCacheDictionary.TryGetValue(CacheKeyHashCodeObject, out CacheCollection))
-                        FastSPWebFactoryThread.StartImmediate(CacheKeyHashCodeObject, CacheQueueEntity);
-                    if (CacheCollection.Count == 0)
-                        FastSPWebFactoryThread.StartImmediate(CacheKeyHashCodeObject, CacheQueueEntity);
+                    while (CacheEntity == null)
+                    {
+                        while (true)
+                        {
+                            lock (WebsCacheDictionary)
+                                if (WebsCacheDictionary.TryGetValue(CacheKeyHashCodeObject, out CacheCollection))
+                                    break;
+                            FastSPWebFactoryThread.StartImmediate(CacheKeyHashCodeObject, CacheQueueEntity);
+                        }
+                        if (CacheCollection.Count == 0)
+                            FastSPWebFactoryThread.StartImmediate(CacheKeyHashCodeObject, CacheQueueEntity);
 
-                    CacheEntity = CacheCollection.FirstOrDefault(a => a.Free == true);
-                    if (CacheEntity != null)
-                        break;
-                    lock (CacheCollection)
-                        CacheCollection.WaitingForFreeWeb++;
-                    WaitingForThread++;
+                        lock (CacheCollection)
+                            CacheEntity = CacheCollection.FirstOrDefault(a => a.Free == true);
+                        if (CacheEntity != null)
+                            break;
+                        lock (CacheCollection)
+                            CacheCollection.WaitingForFreeWeb++;
+                        WaitingForThread++;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // the site or web could not be opened: the proc (FastSPWebCall) hands the exception to its caller
+                    OpenWebException = ex;
+                    CacheQueueEntity.Proc(null, null, null);
+                    continue;
                 }
 
                 lock (CacheEntity)
                 {
                     CacheEntity.Free = false;
-                    CacheQueueEntity.Proc(CacheEntity.Site, CacheEntity.Web, CacheEntity.GetHashCode().ToString());
-                    CacheEntity.LastUsed = DateTime.Now;
-                    CacheEntity.Free = true;
+                    try
+                    {
+                        CacheQueueEntity.Proc(CacheEntity.Site, CacheEntity.Web, CacheEntity.GetHashCode().ToString());
+                        CacheEntity.LastUsed = DateTime.Now;
+                    }
+                    // the proc (FastSPWebCall) hands its exceptions to its caller: the worker goes on
+                    catch (Exception) { }
+                    finally
+                    {
+                        CacheEntity.Free = true;
+                    }
                 }
             }
         }

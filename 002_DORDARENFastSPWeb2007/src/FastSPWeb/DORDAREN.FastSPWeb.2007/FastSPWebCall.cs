@@ -41,6 +41,7 @@ namespace DORDAREN.FastSPWeb
                 {
                     try
                     {
+                        if (FastWebSite == null) throw FastSPWebThreadWorkerQueue.OpenWebException; // the web could not be opened
                         openProc.Invoke(FastWebSite, FastWebweb, FastWebhashCode);
                     }
                     catch (Exception ex)
@@ -67,6 +68,7 @@ namespace DORDAREN.FastSPWeb
                 {
                     try
                     {
+                        if (FastWebSite == null) throw FastSPWebThreadWorkerQueue.OpenWebException; // the web could not be opened
                         openProc.Invoke(FastWebSite, FastWebweb, FastWebhashCode);
                     }
                     catch (Exception ex)
@@ -92,6 +94,7 @@ namespace DORDAREN.FastSPWeb
                 {
                     try
                     {
+                        if (FastWebSite == null) throw FastSPWebThreadWorkerQueue.OpenWebException; // the web could not be opened
                         openProc.Invoke(FastWebSite, FastWebweb, FastWebhashCode);
                     }
                     catch (Exception ex)
@@ -118,6 +121,7 @@ namespace DORDAREN.FastSPWeb
                 {
                     try
                     {
+                        if (FastWebSite == null) throw FastSPWebThreadWorkerQueue.OpenWebException; // the web could not be opened
                         openProc.Invoke(FastWebSite, FastWebweb, FastWebhashCode);
                     }
                     catch (Exception ex)

@@ -45,15 +45,18 @@ namespace DORDAREN.FastSPWeb.Core
                     foreach (SPItemsCacheCollection ItemsCacheEntry in FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ItemsCacheDictionary.Values)
                     {
                         var expired = ItemsCacheEntry.Where(n => n.LastUsed <= invalidateTime).Select(n => n);
-                        if (expired.Any())
+                        lock (ItemsCacheEntry)
                         {
-                            var l = new List<SPItemsCacheEntity>();
-                            foreach (SPItemsCacheEntity expiredEntity in expired)
+                            if (expired.Any())
                             {
-                                l.Add(expiredEntity);
+                                var l = new List<SPItemsCacheEntity>();
+                                foreach (SPItemsCacheEntity expiredEntity in expired)
+                                {
+                                    l.Add(expiredEntity);
+                                }
+                                foreach (var expiredEntity in l)
+                                    ItemsCacheEntry.Remove(expiredEntity);
                             }
-                            foreach (var expiredEntity in l)
-                                ItemsCacheEntry.Remove(expiredEntity);
                         }
                     }
                 }

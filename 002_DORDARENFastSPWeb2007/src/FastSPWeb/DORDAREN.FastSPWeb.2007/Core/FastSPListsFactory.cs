@@ -26,6 +26,7 @@ namespace DORDAREN.FastSPWeb.Core
 
             SPListsCacheCollection ExistingListsCacheCollection = null;
 
+            lock (FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ListsCacheDictionary)
             if (!FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ListsCacheDictionary.TryGetValue(HashKey, out ExistingListsCacheCollection))
                 FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ListsCacheDictionary.Add(HashKey, SPListsCacheCollectionObject);
 
