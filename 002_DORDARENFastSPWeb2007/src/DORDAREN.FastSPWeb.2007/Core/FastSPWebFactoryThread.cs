@@ -202,8 +202,8 @@ namespace DORDAREN.FastSPWeb.Core
                 {
                     SPWebCacheCollection _SPWebCacheCollection = null;
                     lock (FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.WebsCacheDictionary)
-                    if (!FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.WebsCacheDictionary.TryGetValue(FastSPWebFactoryThreadTaskParameter.HashKey, out _SPWebCacheCollection))
-                        FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.WebsCacheDictionary.Add(FastSPWebFactoryThreadTaskParameter.HashKey, _SPCacheCollection);
+                        if (!FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.WebsCacheDictionary.TryGetValue(FastSPWebFactoryThreadTaskParameter.HashKey, out _SPWebCacheCollection))
+                            FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.WebsCacheDictionary.Add(FastSPWebFactoryThreadTaskParameter.HashKey, _SPCacheCollection);
                 }
             FastSPWebFactoryThreadTaskParameter.FastSPWebFactoryThreadWaitHandle.Set();
 

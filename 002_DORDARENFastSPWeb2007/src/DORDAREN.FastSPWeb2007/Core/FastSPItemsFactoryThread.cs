@@ -116,8 +116,8 @@ namespace DORDAREN.FastSPWeb.Core
 
             CacheCollection = null;
             lock (FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ItemsCacheDictionary)
-            if (!FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ItemsCacheDictionary.TryGetValue(HashKey, out CacheCollection))
-                FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ItemsCacheDictionary.Add(HashKey, SPItemsCacheCollectionObject);
+                if (!FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ItemsCacheDictionary.TryGetValue(HashKey, out CacheCollection))
+                    FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ItemsCacheDictionary.Add(HashKey, SPItemsCacheCollectionObject);
         }
     }
 }

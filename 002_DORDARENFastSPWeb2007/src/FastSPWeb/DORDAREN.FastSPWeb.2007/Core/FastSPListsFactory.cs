@@ -27,8 +27,8 @@ namespace DORDAREN.FastSPWeb.Core
             SPListsCacheCollection ExistingListsCacheCollection = null;
 
             lock (FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ListsCacheDictionary)
-            if (!FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ListsCacheDictionary.TryGetValue(HashKey, out ExistingListsCacheCollection))
-                FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ListsCacheDictionary.Add(HashKey, SPListsCacheCollectionObject);
+                if (!FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ListsCacheDictionary.TryGetValue(HashKey, out ExistingListsCacheCollection))
+                    FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ListsCacheDictionary.Add(HashKey, SPListsCacheCollectionObject);
 
         }
 
