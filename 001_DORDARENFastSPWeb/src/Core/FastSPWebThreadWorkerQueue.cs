@@ -218,6 +218,7 @@ namespace DORDAREN.FastSPWeb.Core
                     //site or web could not be opened: the proc (FastSPWebCall) hands the exception to its caller
                     OpenWebException = ex;
                     task.Proc.Invoke(null, null, null);
+                    OpenWebException = null;
                     continue;
                 }
 

@@ -137,6 +137,7 @@ namespace DORDAREN.FastSPWeb.Core
                     // the site or web could not be opened: the proc (FastSPWebCall) hands the exception to its caller
                     OpenWebException = ex;
                     CacheQueueEntity.Proc(null, null, null);
+                    OpenWebException = null;
                     continue;
                 }
 
