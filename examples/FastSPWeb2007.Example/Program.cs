@@ -20,7 +20,7 @@ namespace FastSPWeb.Example
     /// <summary>Runs inside the ASP.NET application: content, context, requests and jobs.</summary>
     public class Host : MarshalByRefObject
     {
-        public const string StatusPage = "_layouts/DORDAREN.FastSPWeb.2012/DORDARENFastSPWebStatus.aspx";
+        public const string StatusPage = "_layouts/DORDAREN.FastSPWeb.2007/DORDARENFastSPWebStatus.aspx";
         Content content;
 
         public override object InitializeLifetimeService() { return null; }
@@ -124,14 +124,14 @@ namespace FastSPWeb.Example
         {
             string repository = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(repository, "FastSPWeb.sln"))) repository = Path.GetDirectoryName(repository.TrimEnd('/'));
-            string source = Path.Combine(repository, "002_DORDARENFastSPWeb2007", "src");
-            Environment.SetEnvironmentVariable("SHAREPOINT_SETUP_PATH", Path.Combine(source, "FastSPWeb.2007"));
+            string setup = Path.Combine(repository, "002_DORDARENFastSPWeb2007", "src", "DORDAREN.FastSPWeb.2007", "SP2007", "12");
+            Environment.SetEnvironmentVariable("SHAREPOINT_SETUP_PATH", setup);
 
             Directory.CreateDirectory(Path.Combine(webRoot, "bin"));
             File.WriteAllText(Path.Combine(webRoot, "global.asax"), "<%@ Assembly Name=\"Microsoft.SharePoint\" %>\n<%@ Application Language=\"C#\" Inherits=\"Microsoft.SharePoint.ApplicationRuntime.SPHttpApplication\" %>\n");
             foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe")))
                 File.Copy(file, Path.Combine(webRoot, "bin", Path.GetFileName(file)), true);
-            string layouts = Path.Combine(source, "DORDAREN.FastSPWeb.2012", "_TEMPLATE", "LAYOUTS");
+            string layouts = Path.Combine(setup, "TEMPLATE", "LAYOUTS");
             foreach (string file in Directory.GetFiles(layouts, "*.aspx", SearchOption.AllDirectories))
             {
                 string target = Path.Combine(webRoot, "_layouts", file.Substring(layouts.Length + 1));
