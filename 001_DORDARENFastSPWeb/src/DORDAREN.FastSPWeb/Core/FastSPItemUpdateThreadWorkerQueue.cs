@@ -127,8 +127,7 @@ namespace DORDAREN.FastSPWeb.Core
                         {
                             _web.FastLists(FastSPWebCallExtensions.CachePolicy.FastSPDefault, Lists =>
                             {
-                                SPList List = null;
-                                List = Lists[updateItem.ListGuid];
+                                SPList List = Lists[updateItem.ListGuid];
                                 SPItem _item = null;
 
                                 List.FastItems(FastSPWebCallExtensions.CachePolicy.FastSPDefault, Items =>
@@ -148,8 +147,7 @@ namespace DORDAREN.FastSPWeb.Core
                         {
                             _web.FastLists(FastSPWebCallExtensions.CachePolicy.FastSPDefault, Lists =>
                             {
-                                SPList List = null;
-                                List = Lists[updateItem.ListGuid];
+                                SPList List = Lists[updateItem.ListGuid];
                                 SPItem _item = null;
 
                                 List.FastItems(FastSPWebCallExtensions.CachePolicy.FastSPDefault, Items =>
@@ -314,7 +312,7 @@ namespace DORDAREN.FastSPWeb.Core
                     WebUrl = strWebUrl,
                     Title  = strTitle,
                     Description = strDescription,
-                    LCDID = nLCID,
+                    LCID = nLCID,
                     WebTemplateName = strWebTemplate,
                     UseUniquePermissions = useUniquePermissions,
                     ConvertIfThere = bConvertIfThere
@@ -345,7 +343,7 @@ namespace DORDAREN.FastSPWeb.Core
                     {
                         FastSPWebCall.OpenElevatedWeb(updateItem.SiteGuid, updateItem.WebGuid, (_site, _web, hashCode) =>
                         {
-                            _web.Webs.Add(updateItem.WebUrl, updateItem.Title, updateItem.Description, updateItem.LCDID, updateItem.WebTemplateName, updateItem.UseUniquePermissions, updateItem.ConvertIfThere);
+                            _web.Webs.Add(updateItem.WebUrl, updateItem.Title, updateItem.Description, updateItem.LCID, updateItem.WebTemplateName, updateItem.UseUniquePermissions, updateItem.ConvertIfThere);
                           
                         });
                     }
@@ -353,7 +351,7 @@ namespace DORDAREN.FastSPWeb.Core
                     {
                         FastSPWebCall.OpenWeb(updateItem.UserUniqueID, updateItem.UserToken, updateItem.SiteGuid, updateItem.WebGuid, (_site, _web, hashCode) =>
                         {
-                            _web.Webs.Add(updateItem.WebUrl, updateItem.Title, updateItem.Description, updateItem.LCDID, updateItem.WebTemplateName, updateItem.UseUniquePermissions, updateItem.ConvertIfThere);
+                            _web.Webs.Add(updateItem.WebUrl, updateItem.Title, updateItem.Description, updateItem.LCID, updateItem.WebTemplateName, updateItem.UseUniquePermissions, updateItem.ConvertIfThere);
                             
                         });
                     }
@@ -385,7 +383,7 @@ namespace DORDAREN.FastSPWeb.Core
                         UserUniqueID = updateItem.UserUniqueID,
                         WebGuid = updateItem.WebGuid,
                         Description = updateItem.Description,
-                        LCDID = updateItem.LCDID,
+                        LCID = updateItem.LCID,
                         Title = updateItem.Title,
                         ConvertIfThere = updateItem.ConvertIfThere,
                         UseUniquePermissions = updateItem.UseUniquePermissions,

@@ -86,8 +86,7 @@ namespace DORDAREN.FastSPWeb.Core
                                             {
                                                 _web.FastLists(FastSPWebCallExtensions.CachePolicy.FastSPDefault, Lists =>
                                                 {
-                                                    SPList List = null;
-                                                    List = Lists[_SPCacheCollection.ListGuid];
+                                                    SPList List = Lists[_SPCacheCollection.ListGuid];
 
                                                     Entity.Items = List.Items;
                                                     // save the time for cache sliding

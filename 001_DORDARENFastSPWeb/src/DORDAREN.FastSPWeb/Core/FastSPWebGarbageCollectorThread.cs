@@ -70,7 +70,7 @@ namespace DORDAREN.FastSPWeb.Core
                                         Entity.Web = null;
                                         Entity.Site = null;
                                     }
-                                    catch (Exception excSPWebDonotDispose) { }
+                                    catch (Exception) { }
                                     finally { dispose.Add(Entity); }
                                 }
 

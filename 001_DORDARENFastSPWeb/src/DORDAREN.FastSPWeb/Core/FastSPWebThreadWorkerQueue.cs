@@ -350,7 +350,7 @@ namespace DORDAREN.FastSPWeb.Core
                 }
             lock (this.locker)
             {
-                Guid inSiteID = Guid.Empty; SPSiteEntryClass Entry = null; Guid inWebID = Guid.Empty;
+                SPSiteEntryClass Entry = null; Guid inWebID = Guid.Empty;
                 
                 if (inSiteUrl.EndsWith("/")) inSiteUrl = inSiteUrl.Remove(inSiteUrl.Length - 1);
                 var inSiteHashKey = inSiteUrl.GetHashCode();
@@ -387,7 +387,7 @@ namespace DORDAREN.FastSPWeb.Core
                 }
             lock (this.locker)
             {
-                Guid inSiteID = Guid.Empty; SPSiteEntryClass Entry = null; Guid inWebID = Guid.Empty;
+                SPSiteEntryClass Entry = null; Guid inWebID = Guid.Empty;
 
                 if (inSiteUrl.EndsWith("/")) inSiteUrl = inSiteUrl.Remove(inSiteUrl.Length - 1);
                 var inSiteHashKey = inSiteUrl.GetHashCode();

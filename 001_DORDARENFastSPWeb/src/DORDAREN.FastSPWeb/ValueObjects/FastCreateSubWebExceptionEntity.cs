@@ -26,7 +26,7 @@ namespace DORDAREN.FastSPWeb.ValueObjects
 
         public string Description { get; set; }
 
-        public uint LCDID { get; set; }
+        public uint LCID { get; set; }
 
         public string WebTemplateName { get; set; }
 

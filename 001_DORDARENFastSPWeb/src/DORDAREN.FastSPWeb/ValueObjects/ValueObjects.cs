@@ -71,7 +71,7 @@ namespace DORDAREN.FastSPWeb.ValueObjects
         public string WebUrl = "";
         public string Title = "";
         public string Description = "";
-        public UInt32 LCDID = 0;
+        public UInt32 LCID = 0;
         public string WebTemplateName = "";
         public bool UseUniquePermissions = false;
         public bool ConvertIfThere = false;

@@ -4,12 +4,11 @@ using System.Collections.Generic;
 using System.Linq;
 using DORDAREN.FastSPWeb.ValueObjects;
 using Microsoft.SharePoint;
-using DORDAREN.FastSPWeb.Core;
 
 namespace DORDAREN.FastSPWeb.Core
 {
     /// <summary>
-    /// Thread - FastSPWeb GC thread - creating more copies of SPList.Items collection  
+    /// Thread - FastSPWeb factory thread - creating more copies of SPList.Items collection  
     /// </summary>
     internal class FastSPItemsFactoryThread
     {
@@ -27,7 +26,6 @@ namespace DORDAREN.FastSPWeb.Core
         {
             Int32 RequiredCopies;
             Int32 CountCopies;
-            SPItemsCacheCollection _SPCacheCollection;
 
             while (Thread.CurrentThread.ThreadState != ThreadState.AbortRequested &&
                 Thread.CurrentThread.ThreadState != ThreadState.StopRequested &&
@@ -40,10 +38,8 @@ namespace DORDAREN.FastSPWeb.Core
                 {
                     lock (FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ItemsCacheDictionary)
                     {
-                        foreach (SPItemsCacheCollection _SPCacheCollectionTmp in FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ItemsCacheDictionary.Values)
+                        foreach (SPItemsCacheCollection _SPCacheCollection in FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.ItemsCacheDictionary.Values)
                         {
-                            _SPCacheCollection = _SPCacheCollectionTmp;
-
                             //Is increased?                            
                             if (_SPCacheCollection.MaxCopiesOfElevatedItems > -1)
                             {

@@ -9,12 +9,12 @@ namespace DORDAREN.FastSPWeb.Core
     {
         public static void BuildCollection(SPWeb Web, SPUserToken CurrentUserToken, int HashKey, SPListsCacheCollection SPListsCacheCollectionObject)
         {
-            int GlobalSPListsCacheSize = 1;
+            int ListsCacheSize = 1;
 
             SPListsCacheEntity SPListsCacheCollectionItem;
             lock (SPListsCacheCollectionObject)
             {
-                for (int i = 0; i < GlobalSPListsCacheSize; i++)
+                for (int i = 0; i < ListsCacheSize; i++)
                 {
                     SPListsCacheCollectionItem = new SPListsCacheEntity();
                     SPListsCacheCollectionItem.UserToken = CurrentUserToken;

@@ -150,7 +150,7 @@ namespace DORDAREN.FastSPWeb.Core
             SPWebCacheCollection _SPCacheCollection = null;
                 if(FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.WebsCacheDictionary.ContainsKey(FastSPWebFactoryThreadTaskParameter.HashKey))
                 {
-                    // Taka pozycja istnieje
+                    // The entry exists
                     _SPCacheCollection = FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.WebsCacheDictionary[FastSPWebFactoryThreadTaskParameter.HashKey];
                 }
                 else

@@ -9,7 +9,7 @@ namespace DORDAREN.FastSPWeb.Core
 {
     internal class FastSPWebThreadWorkerQueue : IDisposable
     {
-        #region Propertias
+        #region Properties
         internal static FastSPWebThreadWorkerQueue GlobalSPWebThreadWorkerQueue;
         internal Dictionary<Int32, SPSiteEntryClass> SiteDictionary = new Dictionary<Int32, SPSiteEntryClass>();
         internal Dictionary<Int32, SPWebCacheCollection> WebsCacheDictionary = new Dictionary<Int32, SPWebCacheCollection>();
@@ -75,10 +75,10 @@ namespace DORDAREN.FastSPWeb.Core
             StartedThreads = threadCount;
         }
         #endregion
-        #region task des.
+        #region dispose
         public void Dispose()
         {
-            //lose all the worker threads.
+            //close all the worker threads.
             foreach (Thread t in workers)
             {
                 if (t.ThreadState != ThreadState.Unstarted)
@@ -233,7 +233,6 @@ namespace DORDAREN.FastSPWeb.Core
             {
                 Guid WebGuid = Guid.Empty;
                 SPSiteEntryClass SiteEntryClass = null;
-                Guid SiteGUID = Guid.Empty;
 
                 #region Format URL
                 if (inSiteUrl.EndsWith("/"))
@@ -280,7 +279,6 @@ namespace DORDAREN.FastSPWeb.Core
             {
                 Guid WebGuid = Guid.Empty;
                 SPSiteEntryClass SiteEntryClass = null;
-                Guid SiteGUID = Guid.Empty;
 
                 #region Format URL
                 if (inSiteUrl.EndsWith("/"))

@@ -75,7 +75,7 @@ namespace DORDAREN.FastSPWeb.SP2007._12.TEMPLATE.LAYOUTS
         }
 
         #endregion
-        #region Page Logebehind
+        #region Page code-behind
 
         /// <summary>
         /// Redirects users who are not site administrators
