@@ -134,13 +134,15 @@ public class FastSPWeb2007Tests : Global, IDisposable
     }
 
     [Fact]
-    public void FastListsHandsBackTheCachedCollection()
+    public void FastListsHandsBackTheCachedCollectionUnlessNoCache()
     {
-        SPListCollection first = null, next = null;
+        SPListCollection first = null, next = null, uncached = null;
         content.Sub.FastLists(CachePolicy.FastSPDefault, lists => first = lists);
         content.Sub.FastLists(CachePolicy.FastSPDefault, lists => next = lists);
+        content.Sub.FastLists(CachePolicy.NoCache, lists => uncached = lists);
         Assert.Equal("Tasks", first[content.ListID].Title);
         Assert.Same(first, next);
+        Assert.NotSame(first, uncached);
         Assert.Throws<InvalidOperationException>(() => content.Sub.FastLists(CachePolicy.FastSPDefault, lists => { throw new InvalidOperationException(); }));
         Assert.True(Returns(() => content.Sub.FastLists(CachePolicy.FastSPDefault, lists => { })));
     }
@@ -149,13 +151,15 @@ public class FastSPWeb2007Tests : Global, IDisposable
     public void FastItemsAreCachedPerUser()
     {
         SPList list = content.Sub.Lists[content.ListID];
-        SPListItemCollection first = null, next = null, others = null;
+        SPListItemCollection first = null, next = null, others = null, uncached = null;
         list.FastItems(CachePolicy.FastSPDefault, items => first = items);
         list.FastItems(CachePolicy.FastSPDefault, items => next = items);
+        list.FastItems(CachePolicy.NoCache, items => uncached = items);
         FastSPWebCall.OpenWeb(content.Other, content.Site.ID, content.Sub.ID, (site, web, key) => web.Lists[content.ListID].FastItems(CachePolicy.FastSPDefault, items => others = items));
         Assert.Equal("first, second, third", Content.Titles(first));
         Assert.Same(first, next);
         Assert.NotSame(first, others);
+        Assert.NotSame(first, uncached);
         Assert.Throws<InvalidOperationException>(() => list.FastItems(CachePolicy.FastSPDefault, items => { throw new InvalidOperationException(); }));
         Assert.True(Returns(() => list.FastItems(CachePolicy.FastSPDefault, items => { })));
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Microsoft.SharePoint;
 using DORDAREN.FastSPWeb.Core;
 using DORDAREN.FastSPWeb.ValueObjects;
@@ -37,6 +38,11 @@ namespace DORDAREN.FastSPWeb
         /// <param name="outProc">Output proc for caller</param>
         public static void FastLists(this SPWeb Web, CachePolicy cachePolicy, Action<SPListCollection> outProc)
         {
+            if (cachePolicy == CachePolicy.NoCache)
+            {
+                outProc(Web.Lists);
+                return;
+            }
             Int32 CacheKeyHashCodeObject;
             SPUser _User = Web.CurrentUser;
             SPListsCacheCollection CacheCollection = null;
@@ -69,7 +75,7 @@ namespace DORDAREN.FastSPWeb
                     break;
                 lock (CacheCollection)
                     CacheCollection.WaitingForFreeLists++;
-                FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.FastSPListsWaitingForFreeCacheEntity++;
+                Interlocked.Increment(ref FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.FastSPListsWaitingForFreeCacheEntity);
             }
 
             //We have got and free cache element
@@ -102,6 +108,11 @@ namespace DORDAREN.FastSPWeb
         /// <param name="outProc">Output proc for caller</param>
         public static void FastItems(this SPList List, CachePolicy cachePolicy, Action<SPListItemCollection> outProc)
         {
+            if (cachePolicy == CachePolicy.NoCache)
+            {
+                outProc(List.Items);
+                return;
+            }
             SPUser _User = List.ParentWeb.CurrentUser;
 
             Guid SiteGuid = List.ParentWeb.Site.ID;
@@ -142,7 +153,7 @@ namespace DORDAREN.FastSPWeb
                     break;
                 lock (CacheCollection)
                     CacheCollection.WaitingForFreeItems++;
-                FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.FastSPItemsWaitingForFreeCacheEntity++;
+                Interlocked.Increment(ref FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.FastSPItemsWaitingForFreeCacheEntity);
             }
 
             //We have got and free cache element

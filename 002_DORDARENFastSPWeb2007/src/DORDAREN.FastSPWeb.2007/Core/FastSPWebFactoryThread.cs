@@ -115,11 +115,16 @@ namespace DORDAREN.FastSPWeb.Core
                                                                                                  new SPSite(
                                                                                                      _SPCacheCollection.
                                                                                                          SiteGuid);
+                                                                                             try
+                                                                                             {
                                                                                              _CacheEntity.Web =
                                                                                                  _CacheEntity.Site.
                                                                                                      OpenWeb(
                                                                                                          _SPCacheCollection
                                                                                                              .WebGuid);
+                                                                                             }
+                                                                                             // the web could not be opened: the opened site is not kept, so dispose it
+                                                                                             catch (Exception) { _CacheEntity.Site.Dispose(); throw; }
                                                                                          });
                                             SPSecurity.RunWithElevatedPrivileges(codeToRunElevated);
                                         }
@@ -127,7 +132,8 @@ namespace DORDAREN.FastSPWeb.Core
                                         {
                                             _CacheEntity.Site = new SPSite(_SPCacheCollection.SiteGuid,
                                                                            _SPCacheCollection.UserToken);
-                                            _CacheEntity.Web = _CacheEntity.Site.OpenWeb(_SPCacheCollection.WebGuid); 
+                                            try { _CacheEntity.Web = _CacheEntity.Site.OpenWeb(_SPCacheCollection.WebGuid); }
+                                            catch (Exception) { _CacheEntity.Site.Dispose(); throw; }
                                         }
                                         _SPCacheCollection.Add(_CacheEntity);
                                     }
@@ -185,14 +191,17 @@ namespace DORDAREN.FastSPWeb.Core
                                     new SPSecurity.CodeToRunElevated(delegate
                                                                          {
                                                                              _CacheEntity.Site = new SPSite(_SPCacheCollection.SiteGuid);
-                                                                             _CacheEntity.Web = _CacheEntity.Site.OpenWeb(_SPCacheCollection.WebGuid);
+                                                                             try { _CacheEntity.Web = _CacheEntity.Site.OpenWeb(_SPCacheCollection.WebGuid); }
+                                                                             // the web could not be opened: the opened site is not kept, so dispose it
+                                                                             catch (Exception) { _CacheEntity.Site.Dispose(); throw; }
                                                                          });
                             SPSecurity.RunWithElevatedPrivileges(codeToRunElevated);
                         }
                         else
                         {
                             _CacheEntity.Site = new SPSite(_SPCacheCollection.SiteGuid, _SPCacheCollection.UserToken);
-                            _CacheEntity.Web = _CacheEntity.Site.OpenWeb(_SPCacheCollection.WebGuid);
+                            try { _CacheEntity.Web = _CacheEntity.Site.OpenWeb(_SPCacheCollection.WebGuid); }
+                            catch (Exception) { _CacheEntity.Site.Dispose(); throw; }
                         }
                         _SPCacheCollection.Add(_CacheEntity);
                     }

@@ -50,9 +50,9 @@ namespace DORDAREN.FastSPWeb.Core
                                 {
                                     try
                                     {
-                                        // Dispose of them
-                                        SPWebCacheEntity.Web.Dispose();
-                                        SPWebCacheEntity.Site.Dispose();
+                                        // Dispose of them: the site even when the web's dispose throws
+                                        try { SPWebCacheEntity.Web.Dispose(); }
+                                        finally { SPWebCacheEntity.Site.Dispose(); }
                                         SPWebCacheEntity.Web = null;
                                         SPWebCacheEntity.Site = null;
                                     }

@@ -129,7 +129,7 @@ namespace DORDAREN.FastSPWeb.Core
                             break;
                         lock (CacheCollection)
                             CacheCollection.WaitingForFreeWeb++;
-                        WaitingForThread++;
+                        Interlocked.Increment(ref WaitingForThread);
                     }
                 }
                 catch (Exception ex)
