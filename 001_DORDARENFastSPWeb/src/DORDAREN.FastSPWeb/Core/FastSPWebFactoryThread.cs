@@ -104,7 +104,9 @@ namespace DORDAREN.FastSPWeb.Core
                                                     // set delegated method
                                                     {
                                                         Entity.Site = new SPSite(_SPCacheCollection.SiteGuid);
-                                                        Entity.Web = Entity.Site.OpenWeb(_SPCacheCollection.WebGuid);
+                                                        try { Entity.Web = Entity.Site.OpenWeb(_SPCacheCollection.WebGuid); }
+                                                        //the web could not be opened: the opened site is not kept, so dispose it
+                                                        catch (Exception) { Entity.Site.Dispose(); throw; }
                                                     });
                                             SPSecurity.RunWithElevatedPrivileges(securityObject);
                                         }
@@ -112,7 +114,8 @@ namespace DORDAREN.FastSPWeb.Core
                                         else
                                         {
                                             Entity.Site = new SPSite(_SPCacheCollection.SiteGuid, _SPCacheCollection.UserToken);
-                                            Entity.Web = Entity.Site.OpenWeb(_SPCacheCollection.WebGuid);
+                                            try { Entity.Web = Entity.Site.OpenWeb(_SPCacheCollection.WebGuid); }
+                                            catch (Exception) { Entity.Site.Dispose(); throw; }
                                         }
                                         _SPCacheCollection.Add(Entity);
                                     }
@@ -169,7 +172,9 @@ namespace DORDAREN.FastSPWeb.Core
                                 // set delegated method
                             {
                                 Entity.Site = new SPSite(_SPCacheCollection.SiteGuid);
-                                Entity.Web = Entity.Site.OpenWeb(_SPCacheCollection.WebGuid);
+                                try { Entity.Web = Entity.Site.OpenWeb(_SPCacheCollection.WebGuid); }
+                                //the web could not be opened: the opened site is not kept, so dispose it
+                                catch (Exception) { Entity.Site.Dispose(); throw; }
                             });
                         SPSecurity.RunWithElevatedPrivileges(securityObject);
                     }
@@ -177,7 +182,8 @@ namespace DORDAREN.FastSPWeb.Core
                     else
                     {
                         Entity.Site = new SPSite(_SPCacheCollection.SiteGuid, _SPCacheCollection.UserToken);
-                        Entity.Web = Entity.Site.OpenWeb(_SPCacheCollection.WebGuid);
+                        try { Entity.Web = Entity.Site.OpenWeb(_SPCacheCollection.WebGuid); }
+                        catch (Exception) { Entity.Site.Dispose(); throw; }
                     }
 
                     _SPCacheCollection.Add(Entity);

@@ -65,8 +65,9 @@ namespace DORDAREN.FastSPWeb.Core
                                 {
                                     try
                                     {
-                                        Entity.Web.Dispose();
-                                        Entity.Site.Dispose();
+                                        //the site is disposed even when the web's dispose throws
+                                        try { Entity.Web.Dispose(); }
+                                        finally { Entity.Site.Dispose(); }
                                         Entity.Web = null;
                                         Entity.Site = null;
                                     }
