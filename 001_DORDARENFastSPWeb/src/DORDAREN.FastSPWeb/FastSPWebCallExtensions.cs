@@ -4,6 +4,7 @@ using Microsoft.SharePoint;
 using DORDAREN.FastSPWeb.Core;
 using DORDAREN.FastSPWeb.ValueObjects;
 using System.Linq;
+using System.Threading;
 
 namespace DORDAREN.FastSPWeb {
     public static class FastSPWebCallExtensions {
@@ -88,7 +89,7 @@ namespace DORDAREN.FastSPWeb {
                     lock (ItemCacheSlot) {
                         ItemCacheSlot.WaitingForFreeItems++;
                     }
-                    FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.FastSPItemsWaitingForFreeCacheEntity++;
+                    Interlocked.Increment(ref FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.FastSPItemsWaitingForFreeCacheEntity);
                 }
 
                 lock (ItemCacheEntitySlot) {
@@ -155,7 +156,7 @@ namespace DORDAREN.FastSPWeb {
                     lock (QueryCacheSlot) {
                         QueryCacheSlot.WaitingForFreeItems++;
                     }
-                    FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.FastSPQueryWaitingForFreeCacheEntity++;
+                    Interlocked.Increment(ref FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.FastSPQueryWaitingForFreeCacheEntity);
                 }
 
                 lock (QueryCacheEntitySlot) {
@@ -209,7 +210,7 @@ namespace DORDAREN.FastSPWeb {
                     lock (ListCacheSlot) {
                         ListCacheSlot.WaitingForFreeLists++;
                     }
-                    FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.FastSPListsWaitingForFreeCacheEntity++;
+                    Interlocked.Increment(ref FastSPWebThreadWorkerQueue.GlobalSPWebThreadWorkerQueue.FastSPListsWaitingForFreeCacheEntity);
                 }
 
                 lock (ListCacheEntitySlot) {

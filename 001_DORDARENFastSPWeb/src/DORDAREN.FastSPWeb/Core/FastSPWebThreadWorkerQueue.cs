@@ -209,7 +209,7 @@ namespace DORDAREN.FastSPWeb.Core
                         System.Threading.Monitor.Enter(SPCacheCollection);
                         try { SPCacheCollection.WaitingForFreeWeb++; }
                         finally { System.Threading.Monitor.Exit(SPCacheCollection); }
-                        ++this.WaitingForThread;
+                        System.Threading.Interlocked.Increment(ref this.WaitingForThread);
 
                     }
                 }
